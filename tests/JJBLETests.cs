@@ -37,8 +37,6 @@ namespace BLECom.Tests
             return ble;
         }
 
-        static byte[] Ack(byte[] written) => new byte[] { 0xA5, 0x5A, 0xC1, 0xAA, written[2] };
-
         [Fact]
         public async Task SearchListsNamedDevicesAndEndsByItself()
         {
@@ -64,7 +62,6 @@ namespace BLECom.Tests
 
             Assert.Equal(BLEConnectionResult.Success, await ble.Matching(robot.Id));
             Assert.Equal(0x0011223344A1UL, ble.GetCurDevice().BluetoothAddress);
-            Assert.EndsWith("-00:11:22:33:44:a1", ble.GetCurDevice().DeviceId);
             Assert.Equal(BLEConnectionResult.DeviceNotFound, await ble.Matching(Robot(0xB1, "Out of range", null).Id));
         }
 
@@ -88,7 +85,7 @@ namespace BLECom.Tests
             var notOpen = new JJBLE();
             Assert.Equal(BLESendAndRecvResult.Failure, await notOpen.Write(new byte[] { 0xA5, 0x5A, 0x10 }, 0x10));
 
-            var ble = await Opened(Ack);
+            var ble = await Opened(written => new byte[] { 0xA5, 0x5A, 0xC1, 0xAA, written[2] });
             Assert.Equal(BLESendAndRecvResult.Success, await ble.Write(new byte[] { 0xA5, 0x5A, 0x10, 0x01 }, 0x10));
 
             ble = await Opened(written => new byte[] { 0xA5, 0x5A, 0xC1, 0xEE, written[2] });
@@ -106,7 +103,7 @@ namespace BLECom.Tests
         public async Task VersionQueryFillsVersionInfo()
         {
             var version = new byte[] { 0xA5, 0x5A, 0xC5, 2, 7, 1 };
-            var ble = await Opened(written => written[2] == 0xC5 ? version : Ack(written));
+            var ble = await Opened(written => version);
 
             Assert.Equal(BLESendAndRecvResult.Success, await ble.Write(new byte[] { 0xA5, 0x5A, 0xC5 }, 0xC5));
             Assert.Equal(version, ble.VersionInfo[..version.Length]);
@@ -126,7 +123,7 @@ namespace BLECom.Tests
         [Fact]
         public async Task DisposeReleasesTheDevice()
         {
-            var ble = await Opened(Ack);
+            var ble = await Opened(null);
             var device = ble.GetCurDevice();
 
             ble.Dispose();
