@@ -55,6 +55,8 @@ namespace Windows.Devices.Bluetooth
     public sealed record SimulatedDevice(ulong Address, string Name, Dictionary<Guid, Guid[]> Services, Func<byte[], byte[]> Answer)
     {
         public static readonly List<SimulatedDevice> InRange = new List<SimulatedDevice>();
+        /// <summary>False for a device that refuses to turn its notifications on.</summary>
+        public bool AcceptsNotify { get; init; } = true;
         /// <summary>Windows' form: BluetoothLE#BluetoothLE, this host's adapter address, '-', the device's address.</summary>
         public string Id => "BluetoothLE#BluetoothLE00:1a:7d:da:71:13-" + string.Join(":", BitConverter.GetBytes(Address).Take(6).Reverse().Select(b => b.ToString("x2")));
     }
@@ -101,7 +103,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
     public enum GattProtectionLevel { Plain }
     public enum GattClientCharacteristicConfigurationDescriptorValue { Notify }
-    public enum GattCommunicationStatus { Success, Unreachable }
+    public enum GattCommunicationStatus { Success, Unreachable, ProtocolError }
 
     public sealed record GattDeviceServicesResult(IReadOnlyList<GattDeviceService> Services);
     public sealed record GattCharacteristicsResult(IReadOnlyList<GattCharacteristic> Characteristics);
@@ -138,9 +140,16 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public GattProtectionLevel ProtectionLevel { get; set; }
         public event TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> ValueChanged;
 
-        /// <summary>Turns notifications on: the device's replies are raised here as ValueChanged.</summary>
+        /// <summary>
+        /// Turns notifications on: the device's replies are raised here as ValueChanged. A device that has left
+        /// the range is Unreachable; one that refuses answers ProtocolError.
+        /// </summary>
         public Task<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue value)
         {
+            if (!SimulatedDevice.InRange.Contains(device.Device))
+                return Task.FromResult(GattCommunicationStatus.Unreachable);
+            if (!device.Device.AcceptsNotify)
+                return Task.FromResult(GattCommunicationStatus.ProtocolError);
             device.Notifying.Add(this);
             return Task.FromResult(GattCommunicationStatus.Success);
         }

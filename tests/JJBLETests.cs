@@ -77,6 +77,17 @@ namespace BLECom.Tests
 
             ble = await Opened(null);
             Assert.True(ble.Status());
+
+            var refusing = InRange(Robot(0xA2, "Refusing", null) with { AcceptsNotify = false });
+            ble = new JJBLE();
+            await ble.Matching(refusing.Id);
+            Assert.Equal(BLEConnectionResult.Failure, await ble.GetGattServices());
+
+            var leaving = InRange(Robot(0xA3, "Leaving", null));
+            ble = new JJBLE();
+            await ble.Matching(leaving.Id);
+            SimulatedDevice.InRange.Clear();
+            Assert.Equal(BLEConnectionResult.Failure, await ble.GetGattServices());
         }
 
         [Fact]

@@ -268,16 +268,16 @@ namespace BLECom
         /// </summary>
         /// <param name="characteristic"></param>
         /// <returns></returns>
-        public async Task<BLEConnectionResult> EnableNotifications(GattCharacteristic characteristic)
+        public async Task<BLEConnectionResult> EnableNotifications(GattCharacteristic characteristic, int retries = 3)
         {
             logger.Info("收通知对象=" + currentDevice.ConnectionStatus);
             var status = await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify).AsTask();
             if (status == GattCommunicationStatus.Unreachable)
             {
                 logger.Info("设备不可用");
-                if(TargCharacteristicNotify != null)
+                if(TargCharacteristicNotify != null && retries > 0)
                 {
-                    return await EnableNotifications(TargCharacteristicNotify);
+                    return await EnableNotifications(TargCharacteristicNotify, retries - 1);
                 }
                 return  BLEConnectionResult.Failure;
 
@@ -286,7 +286,7 @@ namespace BLECom
             {
 
                 logger.Info("设备连接状态" + status.ToString());
-                return BLEConnectionResult.Success;
+                return status == GattCommunicationStatus.Success ? BLEConnectionResult.Success : BLEConnectionResult.Failure;
 
             }
         }
