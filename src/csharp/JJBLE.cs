@@ -23,7 +23,7 @@ namespace BLECom
         /// <summary>
         /// 蓝牙扩展服务
         /// </summary>
-        Guid GuidServer = new Guid("d973f2e0-b19e-11e2-9e96-0800200c9a66");
+        Guid GuidService = new Guid("d973f2e0-b19e-11e2-9e96-0800200c9a66");
         /// <summary>
         /// 蓝牙接受通知
         /// </summary>
@@ -73,25 +73,25 @@ namespace BLECom
                 TargCharacteristicNotify = null;
                 TargCharacteristicWrite = null;
                 logger.Info("开始匹配设备:" + BluetoothAddr);
-                BluetoothLEDeviceItem mt = new BluetoothLEDeviceItem();
+                BluetoothLEDeviceItem deviceItem = new BluetoothLEDeviceItem();
 
                 var bdev = await BluetoothLEDevice.FromIdAsync(BluetoothAddr);
 
                 if (bdev != null)
                 {
 
-                    mt.BluetoothAddress = bdev.BluetoothAddress;
-                    mt.BluetoothAddressType = bdev.BluetoothAddressType.ToString();
-                    mt.DeviceId = bdev.DeviceId;
-                    mt.MACAddr =bdev.DeviceId.Split('-').LastOrDefault();
-                    mt.ConnectionStatus = bdev.ConnectionStatus.ToString();
-                    mt.CurrentStatus = bdev.DeviceAccessInformation.CurrentStatus.ToString();
-                    mt.Name = bdev.Name;
-                    mt.DeviceIName = bdev.DeviceInformation.Name;
-                    mt.IsLowEnergyDevice = bdev.BluetoothDeviceId.IsLowEnergyDevice;
+                    deviceItem.BluetoothAddress = bdev.BluetoothAddress;
+                    deviceItem.BluetoothAddressType = bdev.BluetoothAddressType.ToString();
+                    deviceItem.DeviceId = bdev.DeviceId;
+                    deviceItem.MACAddr =bdev.DeviceId.Split('-').LastOrDefault();
+                    deviceItem.ConnectionStatus = bdev.ConnectionStatus.ToString();
+                    deviceItem.CurrentStatus = bdev.DeviceAccessInformation.CurrentStatus.ToString();
+                    deviceItem.Name = bdev.Name;
+                    deviceItem.DeviceIName = bdev.DeviceInformation.Name;
+                    deviceItem.IsLowEnergyDevice = bdev.BluetoothDeviceId.IsLowEnergyDevice;
                 logger.Info("发现设备:" + BluetoothAddr);
              
-                    return  await BLEConnect(mt.BluetoothAddress);
+                    return  await BLEConnect(deviceItem.BluetoothAddress);
                 }
                 string msg = "没有发现设备";
                 logger.Info(msg);
@@ -155,10 +155,10 @@ namespace BLECom
             cts.CancelAfter(TimeSpan.FromSeconds(6));
             try
             {
-                var bdev = await currentDevice.GetGattServicesForUuidAsync(GuidServer).AsTask(cts.Token);
-                if (bdev != null)
+                var servicesResult = await currentDevice.GetGattServicesForUuidAsync(GuidService).AsTask(cts.Token);
+                if (servicesResult != null)
                 {
-                   var services = bdev.Services ;
+                   var services = servicesResult.Services ;
                     foreach (var ser in services)
                     {
                         TargServices = ser;
@@ -210,11 +210,11 @@ namespace BLECom
 
             try
             {
-                var bdev = await TargServices.GetCharacteristicsAsync().AsTask(cts.Token);
+                var characteristicsResult = await TargServices.GetCharacteristicsAsync().AsTask(cts.Token);
                 {
-                    if (bdev != null)
+                    if (characteristicsResult != null)
                     {
-                        var characteristics = bdev.Characteristics;
+                        var characteristics = characteristicsResult.Characteristics;
                         foreach (var Characteristic in characteristics)
                         {
                             if (Characteristic.Uuid.Equals(GuidNotify))
@@ -466,7 +466,7 @@ namespace BLECom
                 DeviceInformationKind.AssociationEndpoint);//搜索蓝牙的类型
             deviceWatcher.Added += DeviceWatcher_Added;
             deviceWatcher.Stopped += DeviceWatcher_Stopped;
-            deviceWatcher.Updated += DeviceWatcher2_Updated;
+            deviceWatcher.Updated += DeviceWatcher_Updated;
             deviceWatcher.Start();
            timerforStop = new Timer(TimerCallback, null, 5000, 5000);
 
@@ -484,7 +484,7 @@ namespace BLECom
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="args"></param>
-        private void DeviceWatcher2_Updated(DeviceWatcher sender, DeviceInformationUpdate args)
+        private void DeviceWatcher_Updated(DeviceWatcher sender, DeviceInformationUpdate args)
         {
             
         }
