@@ -93,15 +93,13 @@ namespace BLECom
              
                     return  await BLEConnect(deviceItem.BluetoothAddress);
                 }
-                string msg = "没有发现设备";
-                logger.Info(msg);
+                logger.Info("没有发现设备");
                 return BLEConnectionResult.DeviceNotFound;
 
             }
             catch (Exception e)
             {
-                string msg = "发现设备异常" + e.ToString();
-                logger.Info(msg);
+                logger.Info("发现设备异常" + e.ToString());
                 return BLEConnectionResult.Failure;
             }
 
@@ -136,8 +134,7 @@ namespace BLECom
             }
             catch (Exception e)
             {
-                string msg = "连接设备异常" + e.ToString();
-                logger.Info(msg);
+                logger.Info("连接设备异常" + e.ToString());
                 return BLEConnectionResult.Failure;
 
             }
@@ -189,8 +186,7 @@ namespace BLECom
             }
             catch (Exception e)
             {
-                string msg = "获取蓝牙服务异常" + e.ToString();
-                logger.Info(msg);
+                logger.Info("获取蓝牙服务异常" + e.ToString());
                 return BLEConnectionResult.Failure;
 
             }
@@ -253,8 +249,7 @@ namespace BLECom
             }
             catch (Exception e)
             {
-                string msg = "获取蓝牙服务异常" + e.ToString();
-                logger.Info(msg);
+                logger.Info("获取蓝牙服务异常" + e.ToString());
                 return BLEConnectionResult.Failure;
 
             }
@@ -300,8 +295,7 @@ namespace BLECom
         {
             byte[] datareceived;
             CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out datareceived);
-            string recv = BitConverter.ToString(datareceived);
-            logger.Info("收到通知内容：" + recv);
+            logger.Info("收到通知内容：" + BitConverter.ToString(datareceived));
             if (datareceived.Length >= 5 && (datareceived[2]==0xC1||datareceived[2]==0xC2))
             {
                 if (datareceived[4] == CurCmd && datareceived[3] == 0xAA)
@@ -338,8 +332,7 @@ namespace BLECom
                     _dataReceived = false;
                     Matched = false;
                     TargCharacteristicWrite.WriteValueAsync(CryptographicBuffer.CreateFromByteArray(data));
-                    string senddata = "发送数据：" + BitConverter.ToString(data);
-                    logger.Info(senddata);
+                    logger.Info("发送数据：" + BitConverter.ToString(data));
                     // 设置10秒的超时
                     var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(10000));
                     var cancellationToken = cts.Token;
@@ -425,8 +418,7 @@ namespace BLECom
             if (currentDevice == null)
                 return false;
 
-            var status = currentDevice?.ConnectionStatus;
-            if (status == BluetoothConnectionStatus.Disconnected)
+            if (currentDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
             {
                 return false;
             }
