@@ -17,11 +17,6 @@ namespace Windows.Foundation
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
 }
 
-// JJBLE.cs imports these two namespaces and uses nothing in them; a namespace only reaches another
-// assembly with a type in it.
-namespace Windows.Devices.Bluetooth.Advertisement { static class Placeholder { } }
-namespace Windows.UI.Input.Inking { static class Placeholder { } }
-
 namespace System.Runtime.InteropServices.WindowsRuntime
 {
     public static class WindowsRuntimeSystemExtensions

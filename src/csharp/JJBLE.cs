@@ -8,12 +8,6 @@ using Windows.Security.Cryptography;
 using Windows.Devices.Enumeration;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using System.Runtime.InteropServices.WindowsRuntime;
-using System.Runtime.InteropServices;
-using Windows.Devices.Bluetooth.Advertisement;
-using Windows.UI.Input.Inking;
-
-using static System.String;
-using Windows.Foundation;
 
 
 namespace BLECom
